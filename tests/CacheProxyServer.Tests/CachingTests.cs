@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using StandIns;
+using Welletec.AU.CacheProxyServer;
+using Xunit;
+
+namespace CacheProxyServer.Tests
+{
+	public class CachingTests
+	{
+		readonly string patch = "{" + Guid.NewGuid() + "}/a.msp";
+		readonly string serverFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+		readonly byte[] content = new byte[8 * 1024 * 1024];
+
+		public CachingTests()
+		{
+			new Random().NextBytes(content);
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(serverFolder, patch)));
+			File.WriteAllBytes(Path.Combine(serverFolder, patch), content);
+		}
+
+		[Fact]
+		public void PatchIsPassedOnCachedInTheBackgroundAndServedFromTheCache()
+		{
+			var upstream = new UpdateServer(0, serverFolder, "user", "secret");
+			upstream.Start();
+			Setup.Configure(upstream, "user", "secret");
+			var service = new CacheProxy();
+			service.Start();
+			try
+			{
+				var client = Setup.Client(Setup.ConfiguredPort);
+				Assert.Equal("Connection OK", client.UploadString("http://updates.vendor.example/", "Operation=GetConnection"));
+
+				var lengthRequest = "Operation=GetPatchLenght&Product=P&Patch=" + patch.Replace("{", "%7B").Replace("}", "%7D");
+				Assert.Equal(" = =-1", client.UploadString("http://updates.vendor.example/", lengthRequest));
+				var cached = Path.Combine(Setup.PatchStorage, patch);
+				for (int i = 0; i < 300 && (new FileInfo(cached).Length < content.Length || File.Exists(Path.Combine(Path.GetDirectoryName(cached), "locked"))); i++)
+					Thread.Sleep(100);
+				Assert.Equal($"GetPatchLenght={patch}={content.Length}", client.UploadString("http://updates.vendor.example/", lengthRequest));
+
+				// The server's file changes: the answer must still come from the cache.
+				File.WriteAllBytes(Path.Combine(serverFolder, patch), new byte[content.Length]);
+				var get = (HttpWebRequest)WebRequest.Create("http://updates.vendor.example/patchstorage/" + patch.Replace("{", "%7B").Replace("}", "%7D"));
+				get.Proxy = client.Proxy;
+				get.AddRange(1000);
+				var received = new MemoryStream();
+				using (var response = get.GetResponse())
+					response.GetResponseStream().CopyTo(received);
+				Assert.True(content.Skip(1000).SequenceEqual(received.ToArray()));
+			}
+			finally
+			{
+				service.Stop();
+				upstream.Stop();
+				Setup.Unconfigure();
+			}
+		}
+
+		[Fact]
+		public void PartialPatchIsResumedFromItsLength()
+		{
+			var upstream = new UpdateServer(0, serverFolder, "user", "secret");
+			upstream.Start();
+			var local = Path.Combine(serverFolder, "cache", patch);
+			Directory.CreateDirectory(Path.GetDirectoryName(local));
+			File.WriteAllBytes(local, content.Take(3000000).ToArray());
+			var proxy = new WebProxy("127.0.0.1", upstream.Port) { Credentials = new NetworkCredential("user", "secret") };
+
+			HttpDownloader.GetPatch("http://updates.vendor.example/patchstorage/" + patch, local, proxy);
+
+			upstream.Stop();
+			Assert.True(content.SequenceEqual(File.ReadAllBytes(local)));
+			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(local), "locked")));
+		}
+
+		[Fact]
+		public void StaleLockedMarkerIsRemovedAtStart()
+		{
+			var marker = Path.Combine(Setup.PatchStorage, Path.GetDirectoryName(patch), "locked");
+			Directory.CreateDirectory(Path.GetDirectoryName(marker));
+			File.WriteAllBytes(marker, new byte[0]);
+			Setup.Unconfigure();
+			var service = new CacheProxy();
+			service.Start();
+			service.Stop();
+			Assert.False(File.Exists(marker));
+		}
+	}
+}

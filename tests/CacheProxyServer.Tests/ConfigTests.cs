@@ -1,0 +1,38 @@
+using StandIns;
+using Welletec.AU.CacheProxyServer;
+using Xunit;
+
+namespace CacheProxyServer.Tests
+{
+	public class ConfigTests
+	{
+		[Fact]
+		public void ConnectionCheckGoesThroughTheProxyWithItsCredentials()
+		{
+			var upstream = new UpdateServer(0, ".", "user", "secret");
+			upstream.Start();
+			ServiceConfig.IsUseProxy = true;
+			ServiceConfig.Address = "127.0.0.1";
+			ServiceConfig.Port = upstream.Port.ToString();
+			ServiceConfig.IsUseCredentials = true;
+			ServiceConfig.UserName = "user";
+			ServiceConfig.Password = "secret";
+			Assert.Equal("Соединение установлено", ServiceConfig.GetConnection("http://ru.ru"));
+			upstream.Stop();
+			Assert.NotEqual("Соединение установлено", ServiceConfig.GetConnection("http://ru.ru"));
+		}
+
+		[Fact]
+		public void SavedSettingsAreLoadedAndAMissingKeyIsNotConfigured()
+		{
+			var upstream = new UpdateServer(0, ".");
+			Setup.Configure(upstream, "user", "пароль");
+			Assert.True(ServiceConfig.GetConfiguration());
+			Assert.Equal(Setup.ConfiguredPort.ToString(), ServiceConfig.ServicePort);
+			Assert.Equal("user", ServiceConfig.UserName);
+			Assert.Equal("пароль", ServiceConfig.Password);
+			Setup.Unconfigure();
+			Assert.False(ServiceConfig.GetConfiguration());
+		}
+	}
+}
