@@ -86,29 +86,28 @@ namespace Titanium.Web.Proxy
 			try
 			{
 				client.ReceiveTimeout = client.SendTimeout = ConnectionTimeOutSeconds * 1000;
-				var line = ReadLine(stream);
-				if (line == null)
+				var parts = ReadLine(stream)?.Split(' ');
+				if (parts == null)
 					return;
-				var parts = line.Split(' ');
 				var headers = ReadHeaders(stream);
 				var origin = "";
 				if (parts[0] == "CONNECT")
 				{
-					Write(stream, "HTTP/1.1 200 Connection established\r\n\r\n");
-					answered = true;
 					var authority = parts[1].Split(':');
-					if (!endPoint.DecryptSsl)
+					server = endPoint.DecryptSsl ? null : OpenTunnel(authority[0], int.Parse(authority[1]));
+					Write(stream, "HTTP/1.1 200 Connection established\r\n\r\n");
+					if (server != null)
 					{
-						using (server = OpenTunnel(authority[0], int.Parse(authority[1])))
-							await Task.WhenAny(stream.CopyToAsync(server), server.CopyToAsync(stream));
+						await Task.WhenAny(stream.CopyToAsync(server), server.CopyToAsync(stream));
 						return;
 					}
 					var ssl = new SslStream(stream);
 					ssl.AuthenticateAsServer(CertificateManager.CertificateFor(authority[0]), false, SslProtocols.Tls12, false);
 					stream = ssl;
-					answered = false;
 					origin = "https://" + parts[1];
-					parts = ReadLine(stream).Split(' ');
+					parts = ReadLine(stream)?.Split(' ');
+					if (parts == null)
+						return;
 					headers = ReadHeaders(stream);
 				}
 				if (headers["Expect"]?.ToLower() == "100-continue")
