@@ -9,9 +9,10 @@ using Xunit;
 
 namespace CacheProxyServer.Tests
 {
-	public class CachingTests
+	public class CachingTests : IDisposable
 	{
 		readonly string patch = "{" + Guid.NewGuid() + "}/a.msp";
+		readonly string escapedPatch;
 		readonly string serverFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 		readonly byte[] content = new byte[8 * 1024 * 1024];
 
@@ -20,7 +21,10 @@ namespace CacheProxyServer.Tests
 			new Random().NextBytes(content);
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(serverFolder, patch)));
 			File.WriteAllBytes(Path.Combine(serverFolder, patch), content);
+			escapedPatch = patch.Replace("{", "%7B").Replace("}", "%7D");
 		}
+
+		public void Dispose() => Directory.Delete(serverFolder, true);
 
 		[Fact]
 		public void PatchIsPassedOnCachedInTheBackgroundAndServedFromTheCache()
@@ -35,7 +39,7 @@ namespace CacheProxyServer.Tests
 				var client = Setup.Client(Setup.ConfiguredPort);
 				Assert.Equal("Connection OK", client.UploadString("http://updates.vendor.example/", "Operation=GetConnection"));
 
-				var lengthRequest = "Operation=GetPatchLenght&Product=P&Patch=" + patch.Replace("{", "%7B").Replace("}", "%7D");
+				var lengthRequest = "Operation=GetPatchLenght&Product=P&Patch=" + escapedPatch;
 				Assert.Equal(" = =-1", client.UploadString("http://updates.vendor.example/", lengthRequest));
 				var cached = Path.Combine(Setup.PatchStorage, patch);
 				for (int i = 0; i < 300 && (new FileInfo(cached).Length < content.Length || File.Exists(Path.Combine(Path.GetDirectoryName(cached), "locked"))); i++)
@@ -44,7 +48,7 @@ namespace CacheProxyServer.Tests
 
 				// The server's file changes: the answer must still come from the cache.
 				File.WriteAllBytes(Path.Combine(serverFolder, patch), new byte[content.Length]);
-				var get = (HttpWebRequest)WebRequest.Create("http://updates.vendor.example/patchstorage/" + patch.Replace("{", "%7B").Replace("}", "%7D"));
+				var get = (HttpWebRequest)WebRequest.Create("http://updates.vendor.example/patchstorage/" + escapedPatch);
 				get.Proxy = client.Proxy;
 				get.AddRange(1000);
 				var received = new MemoryStream();
