@@ -208,6 +208,12 @@ namespace Welletec.AU.CacheProxyServer
                         }
                         var okResult = new OkResponse(bytearray);
                         okResult.HttpVersion = e.HttpClient.Request.HttpVersion;
+                        if (range > 0)
+                        {
+                            okResult.StatusCode = (int)HttpStatusCode.PartialContent;
+                            okResult.StatusDescription = "Partial Content";
+                            okResult.Headers.AddHeader("Content-Range", $"bytes {range}-{serverlenght - 1}/{serverlenght}");
+                        }
                         e.Respond(okResult);
                         e.TerminateServerConnection();
                     }

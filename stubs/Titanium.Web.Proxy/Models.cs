@@ -95,9 +95,9 @@ namespace Titanium.Web.Proxy.Http
 	public class Response
 	{
 		public Version HttpVersion { get; set; } = new Version(1, 1);
-		internal int StatusCode;
-		internal string StatusDescription;
-		internal HeaderCollection Headers = new HeaderCollection();
+		public int StatusCode { get; set; }
+		public string StatusDescription { get; set; }
+		public HeaderCollection Headers { get; internal set; } = new HeaderCollection();
 		internal byte[] Body;
 	}
 

@@ -52,8 +52,12 @@ namespace CacheProxyServer.Tests
 				get.Proxy = client.Proxy;
 				get.AddRange(1000);
 				var received = new MemoryStream();
-				using (var response = get.GetResponse())
+				using (var response = (HttpWebResponse)get.GetResponse())
+				{
+					Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+					Assert.Equal($"bytes 1000-{content.Length - 1}/{content.Length}", response.Headers["Content-Range"]);
 					response.GetResponseStream().CopyTo(received);
+				}
 				Assert.True(content.Skip(1000).SequenceEqual(received.ToArray()));
 			}
 			finally
