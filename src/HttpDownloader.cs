@@ -41,6 +41,11 @@ namespace Welletec.AU.CacheProxyServer
 				}
 				// Append mode keeps the partial data; each new chunk lands after it.
 				writeStream = new FileStream(PatchLocal, FileMode.Append);
+				// The marker file in the target folder is written once this call holds the file for
+				// writing, before the request is sent, and is removed in the finally block whether the
+				// download succeeds or fails; a call that cannot open the file leaves it alone.
+				if (File.Exists(LockPath) is false)
+					File.WriteAllBytes(LockPath, new byte[0]);
 				byte[] buffer = new byte[1048576];
 				// Braces are percent-encoded so the URI parser accepts links containing them.
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PatchURI.Replace("{", "%7b").Replace("}", "%7d"));
@@ -51,11 +56,6 @@ namespace Welletec.AU.CacheProxyServer
 				response = request.GetResponse();
 				using (Stream responseStream = response.GetResponseStream())
 				{
-					// The marker file in the target folder exists only while bytes are being
-					// received and is removed in the finally block whether the download succeeds
-					// or fails.
-					if (File.Exists(LockPath) is false)
-						File.WriteAllBytes(LockPath, new byte[0]);
 					int bytesRead;
 					while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 					{
@@ -86,7 +86,7 @@ namespace Welletec.AU.CacheProxyServer
 				// The handler is added per call and removed here, so it is registered only while a
 				// download runs.
 				ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateServerCertificate);
-				if (File.Exists(LockPath))
+				if (writeStream != null && File.Exists(LockPath))
 					File.Delete(LockPath);
 			}
 		}

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using StandIns;
 using Welletec.AU.CacheProxyServer;
 using Xunit;
@@ -83,6 +85,26 @@ namespace CacheProxyServer.Tests
 			upstream.Stop();
 			Assert.True(content.SequenceEqual(File.ReadAllBytes(local)));
 			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(local), "locked")));
+		}
+
+		[Fact]
+		public void ASecondDownloadOfTheSamePatchLeavesTheRunningOnesMarker()
+		{
+			var silent = new TcpListener(IPAddress.Loopback, 0); // takes the request and never answers
+			silent.Start();
+			var local = Path.Combine(serverFolder, "cache", patch);
+			var marker = Path.Combine(Path.GetDirectoryName(local), "locked");
+			var proxy = new WebProxy("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port);
+			var first = Task.Run(() => HttpDownloader.GetPatch("http://updates.vendor.example/patchstorage/" + patch, local, proxy));
+			var connection = silent.AcceptTcpClient();
+
+			HttpDownloader.GetPatch("http://updates.vendor.example/patchstorage/" + patch, local, proxy);
+
+			Assert.True(File.Exists(marker));
+			connection.Close();
+			silent.Stop();
+			first.Wait();
+			Assert.False(File.Exists(marker));
 		}
 
 		[Fact]
