@@ -29,8 +29,8 @@ namespace Welletec.AU.CacheProxyServer
 		}
 
 		/// <summary>
-		/// Loads saved settings; returns false and logs if the key or any value is missing, so
-		/// every value must have been written before.
+		/// Loads saved settings; returns false and logs if the key or the service port is missing.
+		/// Proxy values that setup did not write (no proxy, or no credentials) load as null.
 		/// </summary>
 		public static bool GetConfiguration()
 		{
@@ -39,12 +39,12 @@ namespace Welletec.AU.CacheProxyServer
 				RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\WELLETEC\CSC3.0\CacheProxyServer\");
 				ServicePort = rk.GetValue("ServicePort").ToString();
 				IsUseProxy = Convert.ToBoolean(rk.GetValue("IsUseProxy"));
-				Address = rk.GetValue("Address").ToString();
-				Port = rk.GetValue("Port").ToString();
+				Address = rk.GetValue("Address")?.ToString();
+				Port = rk.GetValue("Port")?.ToString();
 				IsUseCredentials = Convert.ToBoolean(rk.GetValue("IsUseCredentials"));
-				UserName = rk.GetValue("UserName").ToString();
+				UserName = rk.GetValue("UserName")?.ToString();
 				// The password is stored DPAPI-encrypted and decrypted on each load.
-				Password = DPAPI.Decrypt(rk.GetValue("Password").ToString());
+				Password = rk.GetValue("Password") is string password ? DPAPI.Decrypt(password) : null;
 			}
 			catch (Exception exp)
 			{

@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using StandIns;
 using Welletec.AU.CacheProxyServer;
 using Xunit;
@@ -33,6 +34,16 @@ namespace CacheProxyServer.Tests
 			Assert.Equal("пароль", ServiceConfig.Password);
 			Setup.Unconfigure();
 			Assert.False(ServiceConfig.GetConfiguration());
+
+			// Setup without a proxy writes only these two values.
+			using (var rk = Registry.LocalMachine.CreateSubKey(Setup.Key))
+			{
+				rk.SetValue("ServicePort", "7290");
+				rk.SetValue("IsUseProxy", false);
+			}
+			Assert.True(ServiceConfig.GetConfiguration());
+			Assert.Equal("7290", ServiceConfig.ServicePort);
+			Setup.Unconfigure();
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace CacheProxyServer.Tests
 {
 	static class Setup
 	{
-		const string Key = @"SOFTWARE\WELLETEC\CSC3.0\CacheProxyServer\";
+		public const string Key = @"SOFTWARE\WELLETEC\CSC3.0\CacheProxyServer\";
 		public const int ConfiguredPort = 7281;
 		public static readonly string Folder = Path.GetDirectoryName(typeof(CacheProxy).Assembly.Location);
 		public static readonly string PatchStorage = Path.Combine(Folder, "Cache", "patchstorage");
