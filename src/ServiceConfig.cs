@@ -215,21 +215,21 @@ namespace Welletec.AU.CacheProxyServer
 		public static string GetConnection(string ServerAddress)
 		{
 			WebProxy proxy = null;
-			if (IsUseProxy is true)
-			{
-				// Port must be a whole number; otherwise Convert throws before the try block and
-				// the exception leaves this method.
-				proxy = new WebProxy(new UriBuilder("http", Address, Convert.ToInt32(Port)).Uri);
-				if (IsUseCredentials is true)
-				{
-					proxy.Credentials = new NetworkCredential(UserName, Password);
-				}
-			}
 			HttpWebRequest request = null;
 			WebResponse response = null;
 			string Result = "";
 			try
 			{
+				if (IsUseProxy is true)
+				{
+					// Port must be a whole number and Address a host name or IP; otherwise the
+					// exception's message is the result, as for a failed connection.
+					proxy = new WebProxy(new UriBuilder("http", Address, Convert.ToInt32(Port)).Uri);
+					if (IsUseCredentials is true)
+					{
+						proxy.Credentials = new NetworkCredential(UserName, Password);
+					}
+				}
 				request = (HttpWebRequest)WebRequest.Create(ServerAddress);
 				request.Method = "POST";
 				request.Proxy = proxy;

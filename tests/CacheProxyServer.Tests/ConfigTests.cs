@@ -21,6 +21,8 @@ namespace CacheProxyServer.Tests
 			Assert.Equal("Соединение установлено", ServiceConfig.GetConnection("http://ru.ru"));
 			upstream.Stop();
 			Assert.NotEqual("Соединение установлено", ServiceConfig.GetConnection("http://ru.ru"));
+			ServiceConfig.Address = "http://127.0.0.1";
+			Assert.StartsWith("Invalid URI", ServiceConfig.GetConnection("http://ru.ru"));
 		}
 
 		[Fact]
