@@ -36,15 +36,17 @@ namespace Welletec.AU.CacheProxyServer
 		{
 			try
 			{
-				RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\WELLETEC\CSC3.0\CacheProxyServer\");
-				ServicePort = rk.GetValue("ServicePort").ToString();
-				IsUseProxy = Convert.ToBoolean(rk.GetValue("IsUseProxy"));
-				Address = rk.GetValue("Address")?.ToString();
-				Port = rk.GetValue("Port")?.ToString();
-				IsUseCredentials = Convert.ToBoolean(rk.GetValue("IsUseCredentials"));
-				UserName = rk.GetValue("UserName")?.ToString();
-				// The password is stored DPAPI-encrypted and decrypted on each load.
-				Password = rk.GetValue("Password") is string password ? DPAPI.Decrypt(password) : null;
+				using (RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\WELLETEC\CSC3.0\CacheProxyServer\"))
+				{
+					ServicePort = rk.GetValue("ServicePort").ToString();
+					IsUseProxy = Convert.ToBoolean(rk.GetValue("IsUseProxy"));
+					Address = rk.GetValue("Address")?.ToString();
+					Port = rk.GetValue("Port")?.ToString();
+					IsUseCredentials = Convert.ToBoolean(rk.GetValue("IsUseCredentials"));
+					UserName = rk.GetValue("UserName")?.ToString();
+					// The password is stored DPAPI-encrypted and decrypted on each load.
+					Password = rk.GetValue("Password") is string password ? DPAPI.Decrypt(password) : null;
+				}
 			}
 			catch (Exception exp)
 			{
