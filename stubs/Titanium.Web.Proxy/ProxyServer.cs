@@ -1,5 +1,6 @@
 // Stand-in for Titanium.Web.Proxy, which is not served here: a small explicit HTTP/HTTPS proxy with
-// only the members that CacheProxy calls. One request per connection, "Connection: close" both ways.
+// only the members that CacheProxy calls. One request per connection, "Connection: close" both ways
+// (answers also carry "Proxy-Connection: close", the header that Mono's client reads from a proxy).
 // Kept but without effect here: the constructor's trust flags, TcpTimeWaitSeconds, EnableConnectionPool,
 // ForwardToUpstreamGateway, CertificateManager.CertificateEngine and CreateRootCertificate's argument.
 using System;
@@ -167,7 +168,7 @@ namespace Titanium.Web.Proxy
 			{
 				ExceptionFunc?.Invoke(ex);
 				if (!answered)
-					try { Write(stream, "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"); } catch (Exception) { }
+					try { Write(stream, "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n"); } catch (Exception) { }
 			}
 			finally
 			{
@@ -262,7 +263,7 @@ namespace Titanium.Web.Proxy
 				head.Append($"{h.Name}: {h.Value}\r\n");
 			if (length != null)
 				head.Append($"Content-Length: {length}\r\n");
-			Write(stream, head + "Connection: close\r\n\r\n");
+			Write(stream, head + "Connection: close\r\nProxy-Connection: close\r\n\r\n");
 		}
 
 		static void Write(Stream stream, string text)

@@ -104,7 +104,7 @@ namespace StandIns
 						status = "206 Partial Content";
 					}
 				}
-				Write(stream, $"HTTP/1.1 {status}\r\n{head}Content-Length: {answer.Length}\r\nConnection: close\r\n\r\n", answer);
+				Write(stream, $"HTTP/1.1 {status}\r\n{head}Content-Length: {answer.Length}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n", answer);
 				Console.WriteLine($"{request[0]} {request[1]} -> {status}");
 			}
 		}
